@@ -53,7 +53,7 @@ public class KafkaConsumer<TKey, TValue> : IKafkaConsumer<TKey, TValue> where TV
         var consumerConfig = _consumersConfig.Consumers.FirstOrDefault(x => (x.GroupId ?? string.Empty).ToLower().Contains(groupId.ToLower()));
         // This is also true for an empty list. When it holds, a missing match falls back to the
         // first entry. Otherwise a missing match throws.
-        if (_consumersConfig.Consumers.EmptyIfNull().All(x => x.AllowAutoCreateTopics is {Value: true}))
+        if (_consumersConfig.Consumers.EmptyIfNull().All(x => x.AllowAutoCreateTopics is true))
         {
             if (consumerConfig == null)
             {
