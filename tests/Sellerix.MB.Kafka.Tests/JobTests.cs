@@ -1,7 +1,6 @@
 using Confluent.Kafka;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
-using Sellerix.MB.Kafka.Consumer;
 using Sellerix.MB.Kafka.Interfaces;
 using Sellerix.MB.Kafka.Producer;
 
@@ -48,7 +47,7 @@ public class JobTests
         settings["Kafka:ReConsume:0:Topic"] = topic;
         settings["Kafka:ReConsume:0:FromDate"] = "2026-01-01";
         using var host = KafkaHost.Build(topic, group, settings, typeof(RecordingHandler));
-        var consumer = (KafkaConsumer<string, Paint>)host.Services.GetRequiredService<IKafkaConsumer<string, Paint>>();
+        var consumer = host.Consumer();
         using var timeout = new CancellationTokenSource(KafkaHost.Wait);
         await host.StartAsync(timeout.Token);
         List<TopicPartitionOffset> offsets;

@@ -5,6 +5,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
+using Sellerix.MB.Kafka.Consumer;
 using Sellerix.MB.Kafka.Consumer.Handlers;
 using Sellerix.MB.Kafka.Interfaces;
 using Sellerix.MB.Kafka.Producer.Handlers;
@@ -98,6 +99,9 @@ public static class KafkaHost
 
     public static ChannelReader<(string Key, Paint Value)> Received(this IHost host) =>
         host.Services.GetRequiredService<Channel<(string Key, Paint Value)>>().Reader;
+
+    public static KafkaConsumer<string, Paint> Consumer(this IHost host) =>
+        (KafkaConsumer<string, Paint>)host.Services.GetRequiredService<IKafkaConsumer<string, Paint>>();
 
     public static PaintConsumerService ConsumerService(this IHost host) =>
         host.Services.GetServices<IHostedService>().OfType<PaintConsumerService>().Single();

@@ -1,8 +1,6 @@
 using System.Text;
 using Confluent.Kafka;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-using Sellerix.MB.Kafka.Consumer;
 using Sellerix.MB.Kafka.Interfaces;
 using Sellerix.MB.Kafka.Serialization;
 
@@ -10,9 +8,6 @@ namespace Sellerix.MB.Kafka.Tests;
 
 public class RuleTests
 {
-    private static KafkaConsumer<string, Paint> Consumer(IHost host) =>
-        (KafkaConsumer<string, Paint>)host.Services.GetRequiredService<IKafkaConsumer<string, Paint>>();
-
     [Fact]
     public async Task GroupIsMatchedByCaseInsensitiveSubstringElseUnmatchedThrows()
     {
@@ -21,7 +16,7 @@ public class RuleTests
         settings["Kafka:Consumers:1:BootstrapServers"] = KafkaHost.Broker.BootstrapServers;
         settings["Kafka:Consumers:1:GroupId"] = "Scores-Main";
         using var host = KafkaHost.Build(topic, "scores", settings, typeof(RecordingHandler));
-        var consumer = Consumer(host);
+        var consumer = host.Consumer();
 
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => consumer.Consume("SCORES", topic, new CancellationToken(true)));
         Assert.Equal("Scores-Main", consumer.ConsumerConfig!.GroupId);
@@ -40,7 +35,7 @@ public class RuleTests
         settings["Kafka:Consumers:1:GroupId"] = "other";
         settings["Kafka:Consumers:1:AllowAutoCreateTopics"] = "true";
         using var host = KafkaHost.Build(topic, "unmatched", settings, typeof(RecordingHandler));
-        var consumer = Consumer(host);
+        var consumer = host.Consumer();
 
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => consumer.Consume("unmatched", topic, new CancellationToken(true)));
         Assert.Equal(topic + "-game", consumer.ConsumerConfig!.GroupId);
