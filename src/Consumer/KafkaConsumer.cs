@@ -11,7 +11,7 @@ namespace Sellerix.MB.Kafka.Consumer;
 
 /// <summary>
 /// Consume stores the handler, group, topic and clients in fields. Because the instance is shared
-/// per type pair, a second Consume call replaces them.
+/// per type pair, a second Consume call replaces them, so each loop runs on the values of its own call.
 /// </summary>
 public class KafkaConsumer<TKey, TValue> : IKafkaConsumer<TKey, TValue> where TValue : class
 {
@@ -46,7 +46,7 @@ public class KafkaConsumer<TKey, TValue> : IKafkaConsumer<TKey, TValue> where TV
         // The scope is disposed only after the loop returns, so a scoped handler stays usable for
         // the whole loop.
         using var scope = _serviceScopeFactory.CreateScope();
-        _handler = scope.ServiceProvider.GetRequiredService<IKafkaHandler<TKey, TValue>>();
+        var handler = _handler = scope.ServiceProvider.GetRequiredService<IKafkaHandler<TKey, TValue>>();
         _groupId = groupId;
         // The match is a case-insensitive substring test, and the first hit wins. For example,
         // "orders" also matches a configured "orders-replay".
@@ -59,10 +59,13 @@ public class KafkaConsumer<TKey, TValue> : IKafkaConsumer<TKey, TValue> where TV
             {
                 consumerConfig = _consumersConfig.Consumers.FirstOrDefault();
                 // A blank GroupId becomes the topic plus "-game", e.g. "scores" gives
-                // "scores-game". This writes into the shared config object.
+                // "scores-game". This writes into a copy, so the shared config keeps its blank GroupId.
                 if (consumerConfig != null) 
                     if (string.IsNullOrWhiteSpace(consumerConfig.GroupId)) 
+                    {
+                        consumerConfig = new ConsumerConfig(consumerConfig.ToDictionary(x => x.Key, x => x.Value));
                         _groupId = consumerConfig.GroupId = topic + "-game";
+                    }
             }
         }
         else
@@ -76,19 +79,20 @@ public class KafkaConsumer<TKey, TValue> : IKafkaConsumer<TKey, TValue> where TV
 
         // Only values use the JSON deserializer. Keys use Confluent's default deserializer for
         // TKey.
-        _consumer = new ConsumerBuilder<TKey, TValue>(consumerConfig)
+        var consumer = _consumer = new ConsumerBuilder<TKey, TValue>(consumerConfig)
             .SetValueDeserializer(new KafkaDeserializer<TValue>())
             .Build();
 
-        // The admin client only serves the metadata lookup used when replaying from a date.
-        _adminClient = new AdminClientBuilder(new AdminClientConfig {BootstrapServers = ConsumerConfig?.BootstrapServers})
+        // The admin client only serves the metadata lookup used when replaying from a date. It
+        // runs on the consumer's handle, so it has the consumer's connection and security settings.
+        var adminClient = _adminClient = new DependentAdminClientBuilder(consumer.Handle)
             .Build();
 
         _topic = topic;
 
 
         // Consume blocks its thread, so the loop runs on a pool thread instead of the caller's.
-        await Task.Run(() => StartConsumerLoop(stoppingToken), stoppingToken);
+        await Task.Run(() => StartConsumerLoop(consumer, adminClient, handler, topic, stoppingToken), stoppingToken);
     }
 
     public void Close()
@@ -121,23 +125,24 @@ public class KafkaConsumer<TKey, TValue> : IKafkaConsumer<TKey, TValue> where TV
         }
     }
 
-    private async Task StartConsumerLoop(CancellationToken cancellationToken = default)
+    private async Task StartConsumerLoop(IConsumer<TKey, TValue> consumer, IAdminClient adminClient,
+        IKafkaHandler<TKey, TValue> handler, string topic, CancellationToken cancellationToken = default)
     {
         // ReConsume entries match on exact, case-sensitive topic name, and the first match's
         // FromDate applies.
-        var reconsumeDate = _consumersConfig.ReConsume.EmptyIfNull().FirstOrDefault(x => x.Topic == _topic)?.FromDate;
+        var reconsumeDate = _consumersConfig.ReConsume.EmptyIfNull().FirstOrDefault(x => x.Topic == topic)?.FromDate;
         if (reconsumeDate.HasValue)
         {
             // With a replay date, partitions are assigned directly instead of subscribing. An
             // empty offset list leaves nothing assigned, so the loop receives no messages.
-            var topicPartitionOffsets = GetTopicPartitionsOffsets(reconsumeDate.Value).ToArray();
+            var topicPartitionOffsets = GetTopicPartitionsOffsets(reconsumeDate.Value, consumer, adminClient, topic).ToArray();
 
             if (topicPartitionOffsets.Any()) 
-                _consumer!.Assign(topicPartitionOffsets);
+                consumer.Assign(topicPartitionOffsets);
         }
         else
         {
-            _consumer!.Subscribe(_topic);
+            consumer.Subscribe(topic);
         }
 
         // The loop ends on cancellation, a fatal consume error, or any handler exception.
@@ -148,12 +153,12 @@ public class KafkaConsumer<TKey, TValue> : IKafkaConsumer<TKey, TValue> where TV
             {
                 // Blocks until a message arrives. Cancelling the token throws
                 // OperationCanceledException.
-                var consumeResult = _consumer!.Consume(cancellationToken);
+                var consumeResult = consumer.Consume(cancellationToken);
 
                 // Each handler call is awaited before the next message is read, so messages are
                 // handled one at a time.
                 if (consumeResult != null)
-                    await _handler.HandleAsync(consumeResult.Message.Key,
+                    await handler.HandleAsync(consumeResult.Message.Key,
                         consumeResult.Message.Value, cancellationToken);
             }
             catch (OperationCanceledException exception)
@@ -176,24 +181,29 @@ public class KafkaConsumer<TKey, TValue> : IKafkaConsumer<TKey, TValue> where TV
     }
 
     /// <summary>
-    /// For each partition, gives the first offset whose CreateTime is at or after the date. Returns
-    /// empty until Consume has built both clients.
+    /// For each partition, gives the first offset whose CreateTime is at or after the date. Without
+    /// clients and topic, it uses those of the last Consume call and returns empty until that call
+    /// has built both clients.
     /// </summary>
-    public IEnumerable<TopicPartitionOffset> GetTopicPartitionsOffsets(DateTime reconsumeDate)
+    public IEnumerable<TopicPartitionOffset> GetTopicPartitionsOffsets(DateTime reconsumeDate,
+        IConsumer<TKey, TValue>? consumer = null, IAdminClient? adminClient = null, string? topic = null)
     {
-        if (_consumer == null || _adminClient == null)
+        consumer ??= _consumer;
+        adminClient ??= _adminClient;
+        topic ??= _topic;
+        if (consumer == null || adminClient == null)
             return Enumerable.Empty<TopicPartitionOffset>();
 
         // Metadata for all topics is fetched and filtered locally. An unknown topic yields no
         // partitions.
-        var partitions = _adminClient.GetMetadata(GetMetadataTimeout).Topics
+        var partitions = adminClient.GetMetadata(GetMetadataTimeout).Topics
             .AsParallel()
-            .Where(t => t.Topic == _topic)
+            .Where(t => t.Topic == topic)
             .SelectMany(x => x.Partitions)
-            .Select(p => new TopicPartition(_topic, p.PartitionId))
+            .Select(p => new TopicPartition(topic, p.PartitionId))
             .Select(tp => new TopicPartitionTimestamp(tp, new Timestamp(reconsumeDate, TimestampType.CreateTime)))
             .ToArray();
 
-        return _consumer.OffsetsForTimes(partitions, OffsetsForTimesTimeout);
+        return consumer.OffsetsForTimes(partitions, OffsetsForTimesTimeout);
     }
 }

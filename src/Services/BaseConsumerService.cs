@@ -34,8 +34,9 @@ public abstract class BaseConsumerService<TKey, TValue> : BackgroundService wher
         }
         catch (Exception e)
         {
-            // The exception is logged and not rethrown, so ExecuteAsync completes normally.
+            // The exception is logged and rethrown, so the host sees that the service has failed.
             _logger.LogError("{0} ConsumeFailedOnTopic - {1}, {2}", 500, Topic, e);
+            throw;
         }
     }
 

@@ -13,11 +13,20 @@ public class JobTests
     {
         var topic = KafkaHost.NewName("paints");
         var group = KafkaHost.NewName("painters");
-        using var host = KafkaHost.Build(topic, group, KafkaHost.Settings(group), typeof(RecordingHandler));
+        var (otherTopic, otherGroup) = (KafkaHost.NewName("paints"), KafkaHost.NewName("painters"));
+        var settings = KafkaHost.Settings(group);
+        settings["Kafka:Consumers:1:BootstrapServers"] = KafkaHost.Broker.BootstrapServers;
+        settings["Kafka:Consumers:1:GroupId"] = otherGroup;
+        settings["Kafka:Consumers:1:AutoOffsetReset"] = "Earliest";
+        settings["Kafka:Consumers:1:AllowAutoCreateTopics"] = "true";
+        using var host = KafkaHost.Build(topic, group, settings, typeof(RecordingHandler));
         Assert.Same(host.Services.GetRequiredService<IKafkaProducer<string, Paint>>(), host.Services.GetRequiredService<IKafkaProducer<string, Paint>>());
         Assert.Same(host.Services.GetRequiredService<IKafkaConsumer<string, Paint>>(), host.Services.GetRequiredService<IKafkaConsumer<string, Paint>>());
         using var timeout = new CancellationTokenSource(KafkaHost.Wait);
         await host.StartAsync(timeout.Token);
+        // A second service for another topic runs on the same shared consumer.
+        var other = new PaintConsumerService(host.Consumer(), otherTopic, otherGroup);
+        await other.StartAsync(timeout.Token);
 
         var produceHandler = host.Services.GetRequiredService<PaintProduceHandler>();
         var delivered = await produceHandler.HandleAsync("k", new Paint { Name = "first", Shade = Shade.DeepBlue }, timeout.Token);
@@ -28,7 +37,10 @@ public class JobTests
         var second = await host.Received().ReadAsync(timeout.Token);
         Assert.Equal(("k", "first", Shade.DeepBlue), (first.Key, first.Value.Name, first.Value.Shade));
         Assert.Equal(("k", null, Shade.PaleGreen), (second.Key, second.Value.Name, second.Value.Shade));
+        await host.Services.GetRequiredService<IKafkaProducer<string, Paint>>().ProduceAsync(otherTopic, "o", new Paint { Name = "other" });
+        Assert.Equal("other", (await host.Received().ReadAsync(timeout.Token)).Value.Name);
 
+        await other.StopAsync(timeout.Token);
         await host.StopAsync(timeout.Token);
         Assert.True(host.ConsumerService().ExecuteTask!.IsCompleted);
     }

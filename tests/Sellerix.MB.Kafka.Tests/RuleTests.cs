@@ -15,15 +15,20 @@ public class RuleTests
         var settings = KafkaHost.Settings("orders-replay");
         settings["Kafka:Consumers:1:BootstrapServers"] = KafkaHost.Broker.BootstrapServers;
         settings["Kafka:Consumers:1:GroupId"] = "Scores-Main";
-        using var host = KafkaHost.Build(topic, "scores", settings, typeof(RecordingHandler));
+        using var host = KafkaHost.Build(topic, "billing", settings, typeof(RecordingHandler));
         var consumer = host.Consumer();
+
+        // Only the first entry allows auto-created topics, so there is no fallback, and the service passes the
+        // failure on to the host.
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(async () =>
+        {
+            await host.StartAsync();
+            await host.ConsumerService().ExecuteTask!.WaitAsync(KafkaHost.Wait);
+        });
+        Assert.Contains("orders-replay,Scores-Main", error.Message);
 
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => consumer.Consume("SCORES", topic, new CancellationToken(true)));
         Assert.Equal("Scores-Main", consumer.ConsumerConfig!.GroupId);
-
-        // Only the first entry allows auto-created topics, so there is no fallback.
-        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => consumer.Consume("billing", topic, new CancellationToken(true)));
-        Assert.Contains("orders-replay,Scores-Main", error.Message);
     }
 
     [Fact]
@@ -69,6 +74,7 @@ public class RuleTests
         Assert.Null(new KafkaSerializer<Null>().Serialize(null!, default));
         Assert.Null(new KafkaDeserializer<Null>().Deserialize(ReadOnlySpan<byte>.Empty, true, default));
         Assert.Throws<ArgumentException>(() => new KafkaDeserializer<Null>().Deserialize("{}"u8, false, default));
+        Assert.Null(new KafkaDeserializer<Paint>().Deserialize(ReadOnlySpan<byte>.Empty, true, default));
         Assert.Throws<NotSupportedException>(() => new KafkaSerializer<Ignore>().Serialize(null!, default));
     }
 
