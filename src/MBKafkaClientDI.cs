@@ -13,8 +13,8 @@ public static class MBKafkaClientDI
     {
         // Both option types bind the same "Kafka" section. Open-generic singletons give each
         // TKey/TValue pair one shared producer and one shared consumer.
-        services.Configure<ConsumersConfig>(configuration.GetSection("Kafka"))
-            .Configure<ProducersConfig>(configuration.GetSection("Kafka"))
+        services.Configure<ConsumersConfig>(configuration.GetSection(BaseConfig.SectionKey))
+            .Configure<ProducersConfig>(configuration.GetSection(BaseConfig.SectionKey))
             .AddSingleton(typeof(IKafkaProducer<,>), typeof(KafkaProducer<,>))
             .AddSingleton(typeof(IKafkaConsumer<,>), typeof(KafkaConsumer<,>));
     }
