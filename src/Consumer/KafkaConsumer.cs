@@ -72,7 +72,7 @@ public class KafkaConsumer<TKey, TValue> : IKafkaConsumer<TKey, TValue> where TV
         {
             if (consumerConfig == null)
                 throw new InvalidOperationException(
-                    $"Unable to find ({groupId}) Consumer Group in configuration file. Only ({string.Join(",", _consumersConfig.Consumers.EmptyIfNull().Select(x => x.GroupId).ToArray())}) set up in appsettings.json file");
+                    $"Unable to find ({groupId}) Consumer Group in configuration file. Only ({string.Join(",", _consumersConfig.Consumers.EmptyIfNull().Select(x => x.GroupId))}) set up in appsettings.json file");
         }
 
         ConsumerConfig = consumerConfig;

@@ -15,5 +15,5 @@ internal sealed class KafkaDeserializer<T> : BaseSerialization<T>, IDeserializer
             ? (data.Length > 0 ? throw new ArgumentException("The data is null.") : default)!
             : typeof(T) == typeof(Ignore)
                 ? default!
-                : isNull ? default! : JsonSerializer.Deserialize<T>(Encoding.UTF8.GetString(data.ToArray()), JsonSerializerOptions)!;
+                : isNull ? default! : JsonSerializer.Deserialize<T>(Encoding.UTF8.GetString(data), JsonSerializerOptions)!;
 }

@@ -21,7 +21,6 @@ public abstract class KafkaConsumeBaseHandler<TKey, TValue> : IKafkaHandler<TKey
     {
         _logger.LogInformation("Consuming {0} topic message with the below data\n: {1}", typeof(TValue).Name, value);
         await ProcessData(key, value, cancellationToken);
-        await Task.CompletedTask;
     }
 
     protected abstract Task ProcessData(TKey key, TValue value, CancellationToken cancellationToken);
