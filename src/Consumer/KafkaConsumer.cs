@@ -10,13 +10,12 @@ using Sellerix.MB.Kafka.Serialization;
 namespace Sellerix.MB.Kafka.Consumer;
 
 /// <summary>
-/// Consume stores the handler, group, topic and clients in fields. Because the instance is shared
+/// Consume stores the group, topic and clients in fields. Because the instance is shared
 /// per type pair, a second Consume call replaces them, so each loop runs on the values of its own call.
 /// </summary>
 public class KafkaConsumer<TKey, TValue> : IKafkaConsumer<TKey, TValue> where TValue : class
 {
     private readonly ConsumersConfig _consumersConfig;
-    private IKafkaHandler<TKey, TValue> _handler = null!;
     private IConsumer<TKey, TValue>? _consumer;
     private IAdminClient? _adminClient;
     private string _topic = null!;
@@ -46,7 +45,7 @@ public class KafkaConsumer<TKey, TValue> : IKafkaConsumer<TKey, TValue> where TV
         // The scope is disposed only after the loop returns, so a scoped handler stays usable for
         // the whole loop.
         using var scope = _serviceScopeFactory.CreateScope();
-        var handler = _handler = scope.ServiceProvider.GetRequiredService<IKafkaHandler<TKey, TValue>>();
+        var handler = scope.ServiceProvider.GetRequiredService<IKafkaHandler<TKey, TValue>>();
         _groupId = groupId;
         // The match is a case-insensitive substring test, and the first hit wins. For example,
         // "orders" also matches a configured "orders-replay".
