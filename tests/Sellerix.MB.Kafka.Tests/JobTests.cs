@@ -14,12 +14,7 @@ public class JobTests
         var topic = KafkaHost.NewName("paints");
         var group = KafkaHost.NewName("painters");
         var (otherTopic, otherGroup) = (KafkaHost.NewName("paints"), KafkaHost.NewName("painters"));
-        var settings = KafkaHost.Settings(group);
-        settings["Kafka:Consumers:1:BootstrapServers"] = KafkaHost.Broker.BootstrapServers;
-        settings["Kafka:Consumers:1:GroupId"] = otherGroup;
-        settings["Kafka:Consumers:1:AutoOffsetReset"] = "Earliest";
-        settings["Kafka:Consumers:1:AllowAutoCreateTopics"] = "true";
-        using var host = KafkaHost.Build(topic, group, settings, typeof(RecordingHandler));
+        using var host = KafkaHost.Build(topic, group, KafkaHost.Settings(group, otherGroup), typeof(RecordingHandler));
         Assert.Same(host.Services.GetRequiredService<IKafkaProducer<string, Paint>>(), host.Services.GetRequiredService<IKafkaProducer<string, Paint>>());
         Assert.Same(host.Services.GetRequiredService<IKafkaConsumer<string, Paint>>(), host.Services.GetRequiredService<IKafkaConsumer<string, Paint>>());
         using var timeout = new CancellationTokenSource(KafkaHost.Wait);

@@ -75,14 +75,18 @@ public static class KafkaHost
 
     public static string NewName(string prefix) => $"{prefix}-{Guid.NewGuid():N}";
 
-    public static Dictionary<string, string?> Settings(string groupId) => new()
+    public static Dictionary<string, string?> Settings(params string[] groupIds)
     {
-        ["Kafka:Consumers:0:BootstrapServers"] = Broker.BootstrapServers,
-        ["Kafka:Consumers:0:GroupId"] = groupId,
-        ["Kafka:Consumers:0:AutoOffsetReset"] = "Earliest",
-        ["Kafka:Consumers:0:AllowAutoCreateTopics"] = "true",
-        ["Kafka:Producers:0:BootstrapServers"] = Broker.BootstrapServers,
-    };
+        var settings = new Dictionary<string, string?> { ["Kafka:Producers:0:BootstrapServers"] = Broker.BootstrapServers };
+        for (var i = 0; i < groupIds.Length; i++)
+        {
+            settings[$"Kafka:Consumers:{i}:BootstrapServers"] = Broker.BootstrapServers;
+            settings[$"Kafka:Consumers:{i}:GroupId"] = groupIds[i];
+            settings[$"Kafka:Consumers:{i}:AutoOffsetReset"] = "Earliest";
+            settings[$"Kafka:Consumers:{i}:AllowAutoCreateTopics"] = "true";
+        }
+        return settings;
+    }
 
     public static IHost Build(string topic, string groupId, Dictionary<string, string?> settings, Type handler)
     {
